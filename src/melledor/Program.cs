@@ -14,7 +14,7 @@ internal class Program {
     private const string BaseUrl = "https://config-panel.example";
     private static string Here = AppDomain.CurrentDomain.BaseDirectory;
     private static string Q(string s) { if (s.Contains("\"") || s.Contains("\r") || s.Contains("\n")) throw new Exception("Caminho invalido."); return "\"" + s + "\""; }
-    private static string Inside(string root, string relative) { string p=Path.GetFullPath(Path.Combine(root,relative)); if(!p.StartsWith(root.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase)) throw new Exception("Caminho fora da pasta do servidor."); return p; }
+    private static string Inside(string root, string relative) { string p=Path.GetFullPath(Path.Combine(root,relative.Replace('\\',Path.DirectorySeparatorChar))); if(!p.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new Exception("Caminho fora da pasta do servidor."); return p; }
     private static string Hash(byte[] data) { using(SHA256 sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-","").ToLowerInvariant(); }
     private static byte[] Download(string path, int limit) {
         HttpWebRequest r=(HttpWebRequest)WebRequest.Create(BaseUrl+path); r.Timeout=120000; r.ReadWriteTimeout=120000; r.UserAgent="RALDAREN-Sync/2.0";
@@ -32,11 +32,11 @@ internal class Program {
     Console.Write("Caminho completo da pasta cstrike: ");
     string root=Path.GetFullPath(Console.ReadLine().Trim().Trim('"')).TrimEnd('\\');
     string amx=Inside(root,"addons\\amxmodx"),plugins=Inside(root,"addons\\amxmodx\\configs\\plugins.ini");
-    if(!File.Exists(Path.Combine(amx,"dlls\\amxmodx_mm.dll"))||!File.Exists(plugins)) throw new Exception("AMX Mod X nao encontrado. Confira a pasta cstrike e instale AMX Mod X 1.8.2 ou superior se necessario.");
+    if(!File.Exists(Inside(amx,"dlls\\amxmodx_mm.dll"))||!File.Exists(plugins)) throw new Exception("AMX Mod X nao encontrado. Confira a pasta cstrike e instale AMX Mod X 1.8.2 ou superior se necessario.");
     string installDir=Inside(root,"addons\\amxmodx\\configs\\raldaren-sync");Directory.CreateDirectory(installDir);
     string stamp=DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
-    File.Copy(plugins,plugins+".raldaren-"+stamp+".bak"); string existing=Path.Combine(amx,"plugins\\raldaren.amxx"); if(File.Exists(existing)) File.Copy(existing,existing+"."+stamp+".bak"); File.Copy(Path.Combine(Here,"raldaren.amxx"),existing,true);
-    string soundBuiltIn=Path.Combine(amx,"plugins\\raldaren_sounds.amxx"); if(File.Exists(soundBuiltIn)) File.Copy(soundBuiltIn,soundBuiltIn+"."+stamp+".bak"); File.Copy(Path.Combine(Here,"raldaren_sounds.amxx"),soundBuiltIn,true);
+    File.Copy(plugins,plugins+".raldaren-"+stamp+".bak"); string existing=Inside(amx,"plugins\\raldaren.amxx"); if(File.Exists(existing)) File.Copy(existing,existing+"."+stamp+".bak"); File.Copy(Path.Combine(Here,"raldaren.amxx"),existing,true);
+    string soundBuiltIn=Inside(amx,"plugins\\raldaren_sounds.amxx"); if(File.Exists(soundBuiltIn)) File.Copy(soundBuiltIn,soundBuiltIn+"."+stamp+".bak"); File.Copy(Path.Combine(Here,"raldaren_sounds.amxx"),soundBuiltIn,true);
     if(!Regex.IsMatch(File.ReadAllText(plugins),"(?m)^\\s*raldaren_sounds\\.amxx(?:\\s|$)")) File.AppendAllText(plugins,"\r\nraldaren_sounds.amxx\r\n",Encoding.ASCII);
     string exe=Path.Combine(installDir,"RALDAREN.exe");
     if(!string.Equals(Path.GetFullPath(exe),Path.Combine(Here,"RALDAREN.exe"),StringComparison.OrdinalIgnoreCase)) File.Copy(Path.Combine(Here,"RALDAREN.exe"),exe,true);
@@ -48,7 +48,7 @@ internal class Program {
     string xml=Path.Combine(installDir,"tarefa.xml");doc.Save(xml);
     ProcessStartInfo psi=new ProcessStartInfo("schtasks.exe","/Create /TN "+Q(task)+" /XML "+Q(xml)+" /F");psi.UseShellExecute=false;psi.CreateNoWindow=true;Process pr=Process.Start(psi);pr.WaitForExit();if(pr.ExitCode!=0) throw new Exception("Nao foi possivel registrar a tarefa de sincronizacao.");
     Console.WriteLine("Buscando configuracao do painel...");
-    string old=Here;Here=installDir+"\\";try{Sync();}finally{Here=old;}
+    string old=Here;Here=installDir+Path.DirectorySeparatorChar;try{Sync();}finally{Here=old;}
 Console.WriteLine("INSTALADO. Troque de mapa ou reinicie o servidor para carregar o plugin.");
     Console.WriteLine("Musica nova: proxima troca de mapa. Mensagens: sincronizacao a cada minuto.");
     Console.WriteLine("Se usa FastDL, copie tambem os MP3 de sound/raldaren para a hospedagem FastDL.");
