@@ -10,6 +10,7 @@ using Xunit;
 public class JobTests : IClassFixture<PanelFixture> {
     private readonly PanelFixture panel;
     private readonly string tasks = Temp();
+    private static readonly Random random = new Random();
     public JobTests(PanelFixture panel) { this.panel = panel; }
 
     private static string Temp() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raldaren-" + Guid.NewGuid())).FullName; }
@@ -19,7 +20,7 @@ public class JobTests : IClassFixture<PanelFixture> {
 
     // Serves a few hundred random bytes as music/<md5>.mp3; returns them with the fields a manifest gives them.
     private Mp3 Music() {
-        var bytes = new byte[300 + new Random().Next(200)]; new Random().NextBytes(bytes);
+        var bytes = new byte[300 + random.Next(200)]; random.NextBytes(bytes);
         var mp3 = new Mp3 { Bytes = bytes, Version = Hex(MD5.Create().ComputeHash(bytes)), Sha = Hex(SHA256.Create().ComputeHash(bytes)) };
         Directory.CreateDirectory(Path.Combine(panel.Served, "music"));
         File.WriteAllBytes(Path.Combine(panel.Served, "music", mp3.Version + ".mp3"), bytes);
