@@ -84,7 +84,7 @@ public class JobTests : IClassFixture<PanelFixture> {
         Assert.Equal(2, Directory.GetFiles(Path.Combine(amx, "configs"), "plugins.ini.raldaren-*.bak").Length);
         Assert.Equal(File.ReadAllBytes(Path.Combine(app, "RALDAREN.exe")), File.ReadAllBytes(Path.Combine(dir, "RALDAREN.exe")));
         Assert.True(File.Exists(Path.Combine(dir, "RALDAREN.exe.config")));
-        Assert.Equal(cstrike, File.ReadAllText(Path.Combine(dir, "cstrike-path.txt")).Trim('\uFEFF'));
+        Assert.Equal(cstrike, File.ReadAllText(Path.Combine(dir, "cstrike-path.txt")));
         string task = File.ReadAllText(Path.Combine(dir, "tarefa.xml"));
         Assert.Contains("<Command>" + Path.Combine(dir, "RALDAREN.exe") + "</Command>", task);
         Assert.Contains("<Arguments>sync</Arguments>", task);
