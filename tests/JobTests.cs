@@ -88,6 +88,7 @@ public class JobTests : IClassFixture<PanelFixture> {
         string task = File.ReadAllText(Path.Combine(dir, "tarefa.xml"));
         Assert.Contains("<Command>" + Path.Combine(dir, "RALDAREN.exe") + "</Command>", task);
         Assert.Contains("<Arguments>sync</Arguments>", task);
+        Assert.Contains("<UserId>S-1-5-19</UserId>", task); Assert.Contains("<RunLevel>LeastPrivilege</RunLevel>", task);
         Assert.Equal(task, File.ReadAllText(Assert.Single(Directory.GetFiles(tasks, "RALDAREN-Sync-*.xml"))));
         Assert.StartsWith("1\n30\nhud\n", Ini(cstrike, "raldaren_messages.ini"));
         Assert.True(File.Exists(Path.Combine(dir, "ultima-sincronizacao.txt")));
