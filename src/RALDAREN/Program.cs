@@ -13,7 +13,7 @@ using System.Xml;
 internal class Program {
     private const string BaseUrl = "https://config-panel.example";
     private static string Here = AppDomain.CurrentDomain.BaseDirectory;
-    private static string Q(string s) { if (s.Contains("\"") || s.Contains("\r") || s.Contains("\n")) throw new Exception("Caminho invalido."); return "\"" + s + "\""; }
+    private static string Quote(string s) { if (s.Contains("\"") || s.Contains("\r") || s.Contains("\n")) throw new Exception("Caminho invalido."); return "\"" + s + "\""; }
     private static string Inside(string root, string relative) { string p=Path.GetFullPath(Path.Combine(root,relative.Replace('\\',Path.DirectorySeparatorChar))); if(!p.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new Exception("Caminho fora da pasta do servidor."); return p; }
     private static string Hash(byte[] data) { using(SHA256 sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-","").ToLowerInvariant(); }
     private static byte[] Download(string path, int limit) {
@@ -46,7 +46,7 @@ internal class Program {
     string task="RALDAREN-Sync-"+Hash(Encoding.UTF8.GetBytes(root)).Substring(0,12).ToUpperInvariant();
     XmlDocument doc=new XmlDocument();doc.LoadXml("<Task version=\"1.2\" xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\"><Triggers><TimeTrigger><Repetition><Interval>PT1M</Interval><StopAtDurationEnd>false</StopAtDurationEnd></Repetition><StartBoundary>"+DateTime.Now.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss")+"</StartBoundary><Enabled>true</Enabled></TimeTrigger></Triggers><Principals><Principal id=\"Author\"><UserId>S-1-5-19</UserId><RunLevel>LeastPrivilege</RunLevel></Principal></Principals><Settings><MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy><StartWhenAvailable>true</StartWhenAvailable><ExecutionTimeLimit>PT5M</ExecutionTimeLimit></Settings><Actions Context=\"Author\"><Exec><Command></Command><Arguments>sync</Arguments></Exec></Actions></Task>");XmlNamespaceManager ns=new XmlNamespaceManager(doc.NameTable);ns.AddNamespace("t",doc.DocumentElement.NamespaceURI);doc.SelectSingleNode("//t:Command",ns).InnerText=exe;
     string xml=Path.Combine(installDir,"tarefa.xml");doc.Save(xml);
-    ProcessStartInfo psi=new ProcessStartInfo("schtasks.exe","/Create /TN "+Q(task)+" /XML "+Q(xml)+" /F");psi.UseShellExecute=false;psi.CreateNoWindow=true;Process pr=Process.Start(psi);pr.WaitForExit();if(pr.ExitCode!=0) throw new Exception("Nao foi possivel registrar a tarefa de sincronizacao.");
+    ProcessStartInfo psi=new ProcessStartInfo("schtasks.exe","/Create /TN "+Quote(task)+" /XML "+Quote(xml)+" /F");psi.UseShellExecute=false;psi.CreateNoWindow=true;Process pr=Process.Start(psi);pr.WaitForExit();if(pr.ExitCode!=0) throw new Exception("Nao foi possivel registrar a tarefa de sincronizacao.");
     Console.WriteLine("Buscando configuracao do painel...");
     string old=Here;Here=installDir+Path.DirectorySeparatorChar;try{Sync();}finally{Here=old;}
 Console.WriteLine("INSTALADO. Troque de mapa ou reinicie o servidor para carregar o plugin.");
