@@ -36,7 +36,7 @@ internal class Program {
     string installDir=Inside(root,"addons\\amxmodx\\configs\\raldaren-sync");Directory.CreateDirectory(installDir);
     string stamp=DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
     File.Copy(plugins,plugins+".raldaren-"+stamp+".bak"); string existing=Inside(amx,"plugins\\raldaren.amxx"); if(File.Exists(existing)) File.Copy(existing,existing+"."+stamp+".bak"); File.Copy(Path.Combine(Here,"raldaren.amxx"),existing,true);
-    string soundBuiltIn=Inside(amx,"plugins\\raldaren_sounds.amxx"); if(File.Exists(soundBuiltIn)) File.Copy(soundBuiltIn,soundBuiltIn+"."+stamp+".bak"); File.Copy(Path.Combine(Here,"raldaren_sounds.amxx"),soundBuiltIn,true);
+    string existingSounds=Inside(amx,"plugins\\raldaren_sounds.amxx"); if(File.Exists(existingSounds)) File.Copy(existingSounds,existingSounds+"."+stamp+".bak"); File.Copy(Path.Combine(Here,"raldaren_sounds.amxx"),existingSounds,true);
     if(!Regex.IsMatch(File.ReadAllText(plugins),"(?m)^\\s*raldaren_sounds\\.amxx(?:\\s|$)")) File.AppendAllText(plugins,"\r\nraldaren_sounds.amxx\r\n",Encoding.ASCII);
     string exe=Path.Combine(installDir,"RALDAREN.exe");
     if(!string.Equals(Path.GetFullPath(exe),Path.Combine(Here,"RALDAREN.exe"),StringComparison.OrdinalIgnoreCase)) File.Copy(Path.Combine(Here,"RALDAREN.exe"),exe,true);
